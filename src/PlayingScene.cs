@@ -14,6 +14,7 @@ public partial class PlayingScene : Node {
 
 	public override void _Ready() {
 		_globalScene = GetNodeOrNull<GlobalScene>("/root/GlobalScene");
+		_globalScene?.HideLoading();
 		// Each load starts unpaused, with this level's mouse mode and the settings window closed.
 		_OnResumeDown();
 		_loseMenu?.Hide();
