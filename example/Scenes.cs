@@ -7,9 +7,9 @@ public static class Scenes
 	private const string MainMenuPath = "res://scenes/main_menu.tscn", Level1Path = "res://scenes/level_1.tscn", Level2Path = "res://scenes/level_2.tscn";
 
 	public static readonly PackedScene MainMenu = new(MainMenuPath, BuildMainMenu);
-	public static readonly PackedScene Loading = new("res://scenes/loading_scene.tscn", () => new LoadingScene { Name = "LoadingScene" });
-	public static readonly PackedScene Level1 = new(Level1Path, () => BuildLevel(Level2Path));
-	public static readonly PackedScene Level2 = new(Level2Path, () => BuildLevel(MainMenuPath));
+	private static readonly PackedScene Loading = new("res://scenes/loading_scene.tscn", () => new LoadingScene { Name = "LoadingScene" });
+	private static readonly PackedScene Level1 = new(Level1Path, () => BuildLevel(Level2Path));
+	private static readonly PackedScene Level2 = new(Level2Path, () => BuildLevel(MainMenuPath));
 
 	// The GlobalScene autoload.
 	public static GlobalScene BuildGlobal()

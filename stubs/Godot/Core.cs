@@ -30,12 +30,12 @@ public class GodotObject
 	// reach exports and signals reach their handlers.
 	public void Set(string member, object value)
 	{
-		if (Member(member) is PropertyInfo property)
-			property.SetValue(this, ConvertTo(value, property.PropertyType));
-		else if (Member(member) is FieldInfo field)
-			field.SetValue(this, ConvertTo(value, field.FieldType));
-		else
-			throw new MissingMemberException(GetType().Name, member);
+		switch (Member(member))
+		{
+			case PropertyInfo property: property.SetValue(this, ConvertTo(value, property.PropertyType)); break;
+			case FieldInfo field: field.SetValue(this, ConvertTo(value, field.FieldType)); break;
+			default: throw new MissingMemberException(GetType().Name, member);
+		}
 	}
 
 	public object Get(string member) => Member(member) switch
@@ -62,7 +62,7 @@ public class GodotObject
 				yield return member;
 	}
 
-	internal static object ConvertTo(object value, Type type) =>
+	private static object ConvertTo(object value, Type type) =>
 		value == null || type.IsInstanceOfType(value) ? value : Convert.ChangeType(value, type);
 }
 
