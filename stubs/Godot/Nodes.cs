@@ -180,7 +180,12 @@ public class CanvasItem : Node
 
 	public void Show() => Visible = true;
 	public void Hide() => Visible = false;
+}
 
+public class CanvasLayer : CanvasItem { }
+
+public class Control : CanvasItem
+{
 	// A control's value; a change emits its signal.
 	protected void Change<T>(ref T field, T value, string signal)
 	{
@@ -190,10 +195,6 @@ public class CanvasItem : Node
 		EmitSignal(signal, value);
 	}
 }
-
-public class CanvasLayer : CanvasItem { }
-
-public class Control : CanvasItem { }
 
 public class TextureButton : Control { }
 
