@@ -29,7 +29,7 @@ public partial class GlobalScene : Node
     
     private void _MuteAudio(bool mute)
     {
-        if (AudioServer.GetBusVolumeDb(0) <= 40f)
+        if (AudioServer.GetBusVolumeDb(0) <= -40f)
             return;
         AudioServer.SetBusMute(0, mute);
     }
@@ -54,14 +54,19 @@ public partial class GlobalScene : Node
 
     private void _ChangeScene()
     {
+        // A scene that fails to open prints an error and ends the fade, and the game stays where it was.
         try
         {
-            GetTree().ChangeSceneToFile(_sceneName);
+            var error = GetTree().ChangeSceneToFile(_sceneName);
+            if (error == Error.Ok)
+                return;
+            GD.PrintErr($"Scene error: {error}");
         }
         catch
         {
             GD.PrintErr("Scene error");
         }
+        HideLoading();
     }
     
     public void HideLoading()

@@ -37,6 +37,12 @@ public partial class LoadingScene : CanvasLayer
 			var packedScene = (PackedScene)ResourceLoader.LoadThreadedGet(NextScenePath);
 			GetTree().ChangeSceneToPacked(packedScene);
 		}
+		// If it failed, show the error and close the loading screen; the current scene stays.
+		else if (status == ResourceLoader.ThreadLoadStatus.InvalidResource || status == ResourceLoader.ThreadLoadStatus.Failed)
+		{
+			GD.PrintErr($"Scene error: {status}");
+			QueueFree();
+		}
 
 		// Otherwise do nothing (next frame we check again)
 	}

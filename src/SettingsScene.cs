@@ -26,7 +26,10 @@ public partial class SettingsScene : CanvasLayer
 		// Applies the current checkbox states at startup; the argument is ignored.
 		_ChecksChanged(true);
 		
-		AudioServer.SetBusMute(0, false);
+		// Then each bus is muted only where its slider stands at the minimum.
+		AudioServer.SetBusMute(0, _masterSlider.Value <= _masterSlider.MinValue);
+		AudioServer.SetBusMute(1, _musicSlider.Value <= _musicSlider.MinValue);
+		AudioServer.SetBusMute(2, _sfxSlider.Value <= _sfxSlider.MinValue);
 	}
 
 	private void _OnCloseDown()

@@ -37,6 +37,11 @@ public class GameTests
 		Assert.IsType<MainMenu>(_tree.CurrentScene);
 		Assert.Equal("first_time_anim", Animation(Menu));
 		Assert.False(Visible($"{Menu}/InfoPanel"));
+
+		Play($"set {Settings}/Master MinValue 0", $"set {Settings}/Music MinValue -6", $"call {Settings} _Ready");
+		Assert.Equal((true, true, false), (AudioServer.IsBusMute(0), AudioServer.IsBusMute(1), AudioServer.IsBusMute(2)));
+		Play("call /root/GlobalScene _MuteAudio false");
+		Assert.False(AudioServer.IsBusMute(0));
 	}
 
 	[Fact]
@@ -61,7 +66,7 @@ public class GameTests
 	public void SceneChangeWithLoadingScene()
 	{
 		Play($"set {Menu} _startSceneName res://nowhere.tscn", $"emit {Menu}/Start button_down", "frames 10");
-		Assert.NotNull(Node<LoadingScene>($"{Menu}/LoadingScene"));
+		Assert.Null(Node<LoadingScene>($"{Menu}/LoadingScene"));
 		Assert.IsType<MainMenu>(_tree.CurrentScene);
 		Play($"set {Menu} _startSceneName res://scenes/level_1.tscn", $"emit {Menu}/Start button_down", "frames 1");
 		Assert.IsType<PlayingScene>(_tree.CurrentScene);
@@ -82,6 +87,7 @@ public class GameTests
 		Console.SetError(error);
 		Play("call /root/GlobalScene ChangeScene res://nowhere.tscn", "frames 60");
 		Assert.Contains("Scene error", error.ToString());
+		Assert.Equal(("EndLoading", false), (Animation("/root/GlobalScene"), global.LoadingScreenShowing));
 		Assert.IsType<PlayingScene>(_tree.CurrentScene);
 	}
 

@@ -9,6 +9,8 @@ namespace Godot;
 
 public class ExportAttribute : Attribute { }
 
+public enum Error { Ok, CantOpen }
+
 public class GodotObject
 {
 	private readonly Dictionary<string, List<Callable>> _signals = new();
@@ -180,17 +182,22 @@ public class SceneTree : GodotObject
 
 	public void Quit() => QuitRequested = true;
 
-	// An unknown path throws, and the current scene stays.
-	public void ChangeSceneToFile(string path) => ChangeSceneToPacked(ResourceLoader.Scenes[path]);
+	// An unknown path returns CantOpen, and the current scene stays.
+	public Error ChangeSceneToFile(string path) =>
+		ResourceLoader.Scenes.TryGetValue(path, out var scene) ? ChangeSceneToPacked(scene) : Error.CantOpen;
 
-	public void ChangeSceneToPacked(PackedScene scene) => Deferred.Add(() =>
+	public Error ChangeSceneToPacked(PackedScene scene)
 	{
-		if (CurrentScene != null)
-			Root.RemoveChild(CurrentScene);
-		Root.AddChild(CurrentScene = scene.Instantiate());
-	});
+		Deferred.Add(() =>
+		{
+			if (CurrentScene != null)
+				Root.RemoveChild(CurrentScene);
+			Root.AddChild(CurrentScene = scene.Instantiate());
+		});
+		return Error.Ok;
+	}
 
-	public void ReloadCurrentScene() => ChangeSceneToFile(CurrentScene.SceneFilePath);
+	public Error ReloadCurrentScene() => ChangeSceneToFile(CurrentScene.SceneFilePath);
 
 	// One frame: physics, then process and the engine's own steps, then what was deferred.
 	public void Frame()
@@ -248,7 +255,7 @@ public class PackedScene : Resource
 
 public static class ResourceLoader
 {
-	public enum ThreadLoadStatus { InvalidResource, Loaded }
+	public enum ThreadLoadStatus { InvalidResource, Failed, Loaded }
 
 	internal static readonly Dictionary<string, PackedScene> Scenes = new();
 	private static readonly HashSet<string> Requested = new();
