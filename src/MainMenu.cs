@@ -1,5 +1,4 @@
 using Godot;
-using System;
 
 public partial class MainMenu : CanvasLayer
 {
@@ -28,11 +27,10 @@ public partial class MainMenu : CanvasLayer
 		
 		if (_animPlayer != null) 
 		{
-			String animName = firstTime ? "first_time_anim" : "anim";
-			_animPlayer.Play(animName);
+			_animPlayer.Play(firstTime ? "first_time_anim" : "anim");
 		}
 
-		((CanvasItem)_info).Hide();
+		_info.Hide();
 	}
 
 	// Called every frame. 'delta' is the elapsed time since the previous frame.
@@ -43,7 +41,7 @@ public partial class MainMenu : CanvasLayer
 
 	private void _OnInfoButtonPress()
 	{
-		((CanvasItem)_info).Visible = !((CanvasItem)_info).Visible;
+		_info.Visible = !_info.Visible;
 	}
 
 	

@@ -74,9 +74,7 @@ public partial class Player : CharacterBody3D
 
     public override void _PhysicsProcess(double delta)
     {
-		float fDelta = (float)delta;
-
-        _ControllProcess(fDelta);
+        _ControllProcess((float)delta);
 		_PickProcess();
 
 		_WalkSoundProcess();
@@ -100,7 +98,7 @@ public partial class Player : CharacterBody3D
 
         if (!IsOnFloor())
 		{
-			vel.Y -= gravity * (float)delta;
+			vel.Y -= gravity * delta;
 		}
 
 		float speed = 0f;
@@ -210,7 +208,7 @@ public partial class Player : CharacterBody3D
 				{
                     scriptedSwitch.Press(true);
                 }
-				else if(_rayCast.GetCollider() as Node3D is RigidBody3D rigidBody)
+				else if(_rayCast.GetCollider() is RigidBody3D rigidBody)
 				{
                     _ActivateBox(rigidBody);
                 }

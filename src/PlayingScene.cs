@@ -84,7 +84,7 @@ public partial class PlayingScene : Node {
 		_globalScene?.ChangeScene(_nextLevel);
 	}
 
-	private void _OnCheckBodyEnter(Godot.Node3D node) {
+	private void _OnCheckBodyEnter(Node3D node) {
 		Player player = node as Player;
 		if (player != null && player.CanWin) {
 			_NextLevel();
